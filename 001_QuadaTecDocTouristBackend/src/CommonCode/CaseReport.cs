@@ -18,6 +18,7 @@ namespace QuadaTec.DocTourist.Backend.CommonCode
         /// </summary>
         public float Percent { get; set; }
         public int DropId { get; internal set; }
+        [JsonProperty]
         public int ID { get; internal set; }
     }
 }

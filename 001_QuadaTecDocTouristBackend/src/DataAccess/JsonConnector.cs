@@ -53,6 +53,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
             {
                try
                 {
+                    theCase.ID = worker.Data.Drops[dropIndx].Cases.Select(c => c.ID).DefaultIfEmpty().Max() + 1;
                     worker.Data.Drops[dropIndx].Cases.Insert(0, theCase);
                     await SaveData();
                }
@@ -385,6 +386,26 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         public async Task<bool> Authinticate(string username, string password)
         {
             return await worker.Metadata.AuthinticateOffline(password);
+        }
+
+        public async Task UpdateDataModel()
+        {
+            await Task.Run(async () =>
+            {
+                if (worker.Data.ModelVersion >= DATA_VERSION)
+                {
+                    return;
+                }
+                foreach (var drop in worker.Data.Drops)
+                {
+                    foreach (var theCase in drop.Cases.Where(c => c.ID == 0))
+                    {
+                        theCase.ID = drop.Cases.Max(c => c.ID) + 1;
+                    }
+                }
+                worker.Data.ModelVersion = DATA_VERSION;
+                await SaveData();
+            });
         }
 
         public async Task<string[]> GetSecurityDetails(string username)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -26,12 +27,9 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 {
                     if (File.Exists(MetadataFile))
                     {
-                        var metadata = File.ReadAllLines(MetadataFile);
-                        if (metadata.Length == 9)
-                        {
-                            offlinePass = metadata[3].Split(':')[1];
-                            secAns = metadata[5].Split(':')[1];
-                        }
+                        var metadata = File.ReadAllLines(MetadataFile).ToDictionary(m => m.Split(':')[0], m => m.Split(':')[1]);
+                        offlinePass = string.IsNullOrEmpty(offlinePass) && metadata.ContainsKey("OFF_PASS") ? metadata["OFF_PASS"] : offlinePass;
+                        secAns = string.IsNullOrEmpty(secAns) && metadata.ContainsKey("OFF_ANS") ? metadata["OFF_ANS"] : secAns;
                     }
                 }
                 var mtString = $"ON_USE:{OnlineUser?.Token}\nOFF_ID:{OfflineUser?.ID}\nOFF_USE:{OfflineUser?.Username}\nOFF_PASS:{offlinePass}\n" +

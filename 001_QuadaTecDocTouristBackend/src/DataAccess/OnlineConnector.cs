@@ -16,7 +16,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
     public class OnlineConnector : IDataBridge
     {
         private readonly Engine worker;
-        private string _apiLink;
+        private string _apiLink = Environment.GetEnvironmentVariable("DOCTOURIST_API");
         public OnlineConnector()
         {
             worker = Engine.Worker;
