@@ -257,7 +257,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                             {
                                 // The dialog amount is truncated to a whole number before it is
                                 // saved, so 12.9 is stored as 12.
-                                await Engine.Worker.Connector.AddDropFinancial(indx, e.Details, (int)e.Amount, FinancialTypes.Receiving);
+                                await Engine.Worker.Connector.AddDropFinancial(indx, e.Details, (int)e.Amount, FinancialTypes.PAID);
                                 ldngDlg.Dismiss();
                                 PopulateFields();
                             } 
@@ -287,7 +287,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                         {
                             try
                             {
-                                await Engine.Worker.Connector.AddDropFinancial(indx, e.Details, (int)e.Amount, FinancialTypes.Deduction);
+                                await Engine.Worker.Connector.AddDropFinancial(indx, e.Details, (int)e.Amount, FinancialTypes.CUT_OFFS);
                                 ldngDlg.Dismiss();
                                 PopulateFields();
                             }
@@ -317,7 +317,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                         {
                             try
                             {
-                                await Engine.Worker.Connector.AddDropFinancial(indx, e.Details, (int)e.Amount, FinancialTypes.Payment);
+                                await Engine.Worker.Connector.AddDropFinancial(indx, e.Details, (int)e.Amount, FinancialTypes.OTHER_PAYMENTS);
                                 ldngDlg.Dismiss();
                                 PopulateFields();
                             }
@@ -349,7 +349,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                             {
                                 // Break days go through the same financial call, with the day
                                 // count carried as the amount.
-                                await Engine.Worker.Connector.AddDropFinancial(indx, e.Details, (int)e.Amount, FinancialTypes.Break);
+                                await Engine.Worker.Connector.AddDropFinancial(indx, e.Details, (int)e.Amount, FinancialTypes.BREAK_DAYS);
                                 ldngDlg.Dismiss();
                                 PopulateFields();
                             }

@@ -2,7 +2,7 @@ using System;
 using Android.Content;
 using Android.Widget;
 using QuadaTec.DocTourist.Backend;
-using QuadaTec.DocTourist.Backend.DataAccess.Engine;
+using static QuadaTec.DocTourist.Backend.DataAccess.Engine;
 using System.Collections.Generic;
 using QuadaTec.DocTourist.Droid;
 using System.Threading.Tasks;
@@ -187,7 +187,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         /// <param name="signUpAction"></param>
         /// <param name="edit"></param>
         /// <param name="oldPass"></param>
-        public void Show(Action signUpAction, bool edit, string oldPass)
+        public void Show(Action signUpAction, bool edit = false, string oldPass = null)
         {
             // The action is stored before the dialog is built because ValidateData reads it when
             // the positive button is pressed.

@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using Android.OS;
 using QuadaTec.DocTourist.Backend;
-using QuadaTec.DocTourist.Backend.DataAccess.Engine;
+using static QuadaTec.DocTourist.Backend.DataAccess.Engine;
 using System.Linq;
 using QuadaTec.DocTourist.Backend.DataAccess;
 using QuadaTec.DocTourist.Droid;

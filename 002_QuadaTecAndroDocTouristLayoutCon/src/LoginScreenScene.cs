@@ -133,7 +133,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
 
                 // A platform that is neither Android nor Online leaves the user on this screen
                 // with no dialog.
-                if (Engine.Worker.Metadata.Platform == Platform.Android)
+                if (Engine.Worker.Metadata.Platform == Platform.OFFLINE)
                 {
                     // A fresh connector is assigned to match the stored platform before any login
                     // or data call uses it.
@@ -148,7 +148,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                         LogMeInLocally();
                     }
                 }
-                else if (Engine.Worker.Metadata.Platform == Platform.Online)
+                else if (Engine.Worker.Metadata.Platform == Platform.ONLINE)
                 {
                     Engine.Worker.Connector = new OnlineConnector();
 
@@ -275,7 +275,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             {
                 await ((OnlineConnector)Engine.Worker.Connector).Login(data["u"], data["p"]);
                 // The platform switches to Online only after the server accepts the credentials.
-                Engine.Worker.Metadata.Platform = Platform.Online;
+                Engine.Worker.Metadata.Platform = Platform.ONLINE;
                 ldngDlg.Dismiss();
 
                 LogMeInLocally();
@@ -308,6 +308,8 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                 {
                     // An offline user has no online user, so the token passed here is null.
                     await Engine.Worker.Connector.LoadData(Engine.Worker.Metadata.OnlineUser?.Token);
+                    if (Engine.Worker.Connector is JsonConnector)
+                        await Engine.Worker.Connector.UpdateDataModel();
 
                     // LoggedIn is set and saved only after LoadData succeeds. A failed load leaves
                     // the user logged out on the next start.
@@ -334,9 +336,9 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         {
             // This assumes the user object for the current platform is non-null. The platform is
             // set only after an account exists for it.
-            if ((Engine.Worker.Metadata.Platform == Platform.Android &&
+            if ((Engine.Worker.Metadata.Platform == Platform.OFFLINE &&
                 string.IsNullOrEmpty(Engine.Worker.Metadata.OfflineUser.DisplayName)) ||
-                (Engine.Worker.Metadata.Platform == Platform.Online &&
+                (Engine.Worker.Metadata.Platform == Platform.ONLINE &&
                 string.IsNullOrEmpty(Engine.Worker.Metadata.OnlineUser.DisplayName)))
             {
                 new QuadatecAlertDialog.Builder(this, rootLayout)
@@ -381,7 +383,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         private bool IsSequrityQuestionAndAnswerAvailable()
         {
             // Only device-only accounts need a security question. Online accounts skip this check.
-            if (Engine.Worker.Metadata.Platform == Platform.Android &&
+            if (Engine.Worker.Metadata.Platform == Platform.OFFLINE &&
                 string.IsNullOrEmpty(Engine.Worker.Metadata.OfflineUser.SecurityQuestion))
             {
                 new QuadatecAlertDialog.Builder(this, rootLayout)
@@ -513,7 +515,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                     Toast.MakeText(this, "Account created successfully", ToastLength.Long).Show();
                     // For a new account the platform is set before authentication. For an existing
                     // account it is set only after authentication succeeds.
-                    Engine.Worker.Metadata.Platform = Platform.Android;
+                    Engine.Worker.Metadata.Platform = Platform.OFFLINE;
                     new DialogAuthentication(this, rootLayout).Show("Login locally", blaBlaBla => LogMeInLocally());
                 });
             }
@@ -521,7 +523,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             {
                 new DialogAuthentication(this, rootLayout).Show("Login locally", blaBlaBla =>
                 {
-                    Engine.Worker.Metadata.Platform = Platform.Android;
+                    Engine.Worker.Metadata.Platform = Platform.OFFLINE;
                     LogMeInLocally();
                 });
             }

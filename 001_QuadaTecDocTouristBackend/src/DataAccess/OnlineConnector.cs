@@ -465,8 +465,8 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                var method = HttpMethod.Post;
                var body = await Jsonify("action", "backup", "pass", pass);
                var response = await MakeRequest(method, "drops.php", worker.Metadata.OnlineUser.Token, body);
-               // Drops are appended to the existing worker.Data.Drops, and this list is not
-               // cleared first.
+               // The list is cleared first, so the export holds every drop once.
+               worker.Data.Drops.Clear();
                foreach (JToken data in response["data"])
                {
                    var drop = new DropUnit()
