@@ -108,7 +108,7 @@ namespace QuadaTec.DocTourist.Tests
             d.Tap("btnCasesDtls");
             d.LongItem("lstTwoLinesList", 0);
             d.Tap("btnPstv");
-            Assert.Equal(new[] { $"flu | {DateTime.Today:dd/MM/yyyy}  300 at 50%" }, d.Rows().Where(r => !r.StartsWith("A")));
+            Assert.Equal($"flu | {DateTime.Today:dd/MM/yyyy}  300 at 50%", Assert.Single(d.Rows(), r => !r.StartsWith("A")));
 
             d = Launch(ref dir);
             d.Item("lstDrops", 0);
