@@ -51,6 +51,9 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             // The updater compares releases against the installed version name reported by the
             // package manager.
             Updater.CurrentVersion = PackageManager.GetPackageInfo(PackageName, 0).VersionName;
+            // The handlers are static, so a new instance replaces them rather than adding a second pair.
+            Updater.UpdateCheckedFailed -= Updater_UpdateCheckedFailed;
+            Updater.UpdateCheckedSuccessfull -= Updater_UpdateCheckedSuccessfull;
             Updater.UpdateCheckedFailed += Updater_UpdateCheckedFailed;
             Updater.UpdateCheckedSuccessfull += Updater_UpdateCheckedSuccessfull;
 
@@ -429,24 +432,24 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
 
         #region Update Checker
 
-        private void Updater_UpdateCheckedSuccessfull(RepositoryDispatcher sender, UpdateCheckedEventArgs args)
+        private static void Updater_UpdateCheckedSuccessfull(RepositoryDispatcher sender, UpdateCheckedEventArgs args)
         {
             if (args.NewRelease)
             {
                 DialogAbout.PrepareTheSceneForANewRelease();
 
-                NotificationManager notificationManager = NotificationManager.FromContext(this);
+                NotificationManager notificationManager = NotificationManager.FromContext(DialogAbout.Context);
                 // Notification channels exist only from API 26. Creating a channel whose ID
                 // already exists does not create a second one.
                 if ((int)Build.VERSION.SdkInt >= 26)
                     notificationManager.CreateNotificationChannel(new NotificationChannel("DTNC", "Doctor Tourist", NotificationImportance.Default));
 
-                var builder = new Android.Support.V4.App.NotificationCompat.Builder(this, "DTNC")
+                var builder = new Android.Support.V4.App.NotificationCompat.Builder(DialogAbout.Context, "DTNC")
                 .SetAutoCancel(false)
                 .SetStyle(new Android.Support.V4.App.NotificationCompat.BigTextStyle().BigText(args.UpdateMessage).SetSummaryText("New Release Detected"))
                 .SetContentTitle($"Version {Updater.NewRelease} is now available for download (Expand for details)")
                 .SetSmallIcon(Resource.Drawable.icon)
-                .SetLargeIcon(Android.Graphics.BitmapFactory.DecodeResource(this.Resources, 2131296374));
+                .SetLargeIcon(Android.Graphics.BitmapFactory.DecodeResource(DialogAbout.Context.Resources, 2131296374));
                 // The fixed ID 0 makes each new-release notice replace the previous one instead of
                 // stacking.
                 notificationManager.Notify(0, builder.Build());
@@ -468,7 +471,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             }
         }
 
-        private void Updater_UpdateCheckedFailed(RepositoryDispatcher sender, UpdateCheckedEventArgs args)
+        private static void Updater_UpdateCheckedFailed(RepositoryDispatcher sender, UpdateCheckedEventArgs args)
         {
             new QuadatecAlertDialog.Builder(DialogAbout.Context, DialogAbout.RootLayout)
                     .SetTitle("Error while checking for the update")

@@ -241,7 +241,11 @@ namespace QuadaTec.DocTourist.Tests
         [Fact]
         public void UpdateCheckFindsANewReleaseOrFails()
         {
-            var d = OnlineHome();
+            string dir = null;
+            var name = NewName();
+            var d = OnlineHome(ref dir, name);
+            d.Tap("btnLogout");
+            d.Submit("u", name, "p", "password1");
             File.WriteAllText(ServerFixture.Shared.FeedFile, "{\"doctourist\":{\"version\":\"1.0\",\"notes\":\"Same\",\"link\":\"http://127.0.0.1/old.apk\"}}");
             d.Tap("btnAbout");
             d.Tap("btnPstv");
@@ -251,7 +255,8 @@ namespace QuadaTec.DocTourist.Tests
             File.WriteAllText(ServerFixture.Shared.FeedFile, "{\"doctourist\":{\"version\":\"2.0\",\"notes\":\"Faster\",\"link\":\"http://127.0.0.1/new.apk\"}}");
             d.Tap("btnAbout");
             d.Tap("btnPstv");
-            Assert.Contains(d.Notifications, n => n.Title.StartsWith("Version 2.0 is now available"));
+            Assert.StartsWith("Version 2.0 is now available", Assert.Single(d.Notifications).Title);
+            Assert.Equal(2, d.Dialogs.Count);
             Assert.Contains("DocTourist\nVersion 1.0\nVersion 2.0 is available", d.Screen().Replace("\\n", "\n"));
             Assert.Equal("Download new release 2.0 now? ", d.Text("txtTitle"));
             d.Tap("btnPstv");
