@@ -45,13 +45,18 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         /// <param name="authenticated"></param>
         public void Show(string title, Action<string> authenticated)
         {
-            new QuadatecAlertDialog.Builder(context, rootLayout)
+            var builder = new QuadatecAlertDialog.Builder(context, rootLayout);
+            // The reset from here is the local one; an online account resets from its login dialog.
+            if (!(Worker.Connector is OnlineConnector))
+            {
+                builder.SetNutralButton("Forget Password ?", () => ForgetPassword(context, rootLayout));
+            }
+            builder
                 .SetTitle(title)
                 .SetMessage("Please enter your password")
                 .AddInputField(PASS_TAG, "Password", true)
                 .SetCancelable(false)
                 .SetNegativeButtonText("Cancel")
-                .SetNutralButton("Forget Password ?", () => ForgetPassword(context, rootLayout))
                 .SetPositiveButton("Confirm", null)
                 .SetPostInputAction(async data =>
                 {

@@ -133,7 +133,7 @@ class Api
 
     Account Auth(string token) => !string.IsNullOrEmpty(token) && tokens.TryGetValue(token, out var user) ? user : throw new ApiError("Invalid token");
 
-    Account Named(string username) => users.FirstOrDefault(u => u.Username.Equals(username, StringComparison.OrdinalIgnoreCase));
+    Account Named(string username) => users.FirstOrDefault(u => u.Username == username);
 
     Drop FindDrop(Account user, string id) => drops.FirstOrDefault(d => d.UserId == user.Id && d.Id.ToString() == id) ?? throw new ApiError("Drop not found");
 

@@ -39,6 +39,15 @@ namespace Quadatec.RepositoryConnector.UpdateChecker
         public event UpdateCheckedEventHandler UpdateCheckedFailed;
 
         /// <summary>
+        /// Missing parts count as 0, so "1.0" and "1.0.0" are the same version.
+        /// </summary>
+        static Version Normalized(string version)
+        {
+            var v = Version.Parse(version);
+            return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
+        }
+
+        /// <summary>
         /// Reads the feed in the background and raises one of the events on the caller's thread:
         /// as an async void method, its end comes back through the caller's SynchronizationContext.
         /// </summary>
@@ -57,7 +66,7 @@ namespace Quadatec.RepositoryConnector.UpdateChecker
                 {
                     var release = JsonNode.Parse(await client.GetStringAsync(baseUrl.TrimEnd('/') + "/" + Uri.EscapeDataString(AppName)));
                     var version = (string)release["version"] ?? throw new Exception("The release feed has no version");
-                    args.NewRelease = Version.Parse(version) > Version.Parse(CurrentVersion ?? "0.0");
+                    args.NewRelease = Normalized(version) > Normalized(CurrentVersion ?? "0.0");
                     args.UpdateMessage = (string)release["notes"];
                     NewRelease = args.NewRelease ? version : null;
                     DownloadLink = (string)release["link"];

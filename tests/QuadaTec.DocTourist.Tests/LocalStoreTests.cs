@@ -41,8 +41,9 @@ namespace QuadaTec.DocTourist.Tests
             Assert.False(await W.Connector.Authinticate("doctor", "wrong"));
             Assert.Equal(new[] { "-1", "My city?" }, await W.Connector.GetSecurityDetails("doctor"));
 
-            await W.Connector.ChangePassword("password1", "password2", "password2");
-            Assert.True(await W.Connector.Authinticate("doctor", "password2"));
+            await W.Connector.ChangePassword("password1", "pass:word2", "pass:word2");
+            Assert.True(await W.Connector.Authinticate("doctor", "pass:word2"));
+            Assert.False(await W.Connector.Authinticate("doctor", "pass"));
 
             await Assert.ThrowsAsync<Exception>(() => W.Connector.ResetPassword(-1, "paris", "password3", "password3"));
             await Assert.ThrowsAsync<Exception>(() => W.Connector.ResetPassword(-1, "cairo", "short", "short"));
@@ -134,6 +135,7 @@ namespace QuadaTec.DocTourist.Tests
             await W.Connector.DeleteDropFinancial(0, key);
             await Reload(dir);
             Assert.Empty(W.Data.Drops[0].Paid);
+            Assert.Equal(0, W.Data.Drops[0].TotalPaid);
             Assert.Single(W.Data.Drops[0].CutOffs);
         }
 
@@ -160,6 +162,8 @@ namespace QuadaTec.DocTourist.Tests
 
             var invalid = Path.Combine(dir, "notes.txt");
             File.WriteAllText(invalid, "not a backup");
+            Assert.False(await JsonConnector.CheckBackupValidity(invalid));
+            File.WriteAllText(invalid, "null");
             Assert.False(await JsonConnector.CheckBackupValidity(invalid));
             Assert.True(await JsonConnector.CheckBackupValidity(backup));
             await W.Connector.ImportData(backup);
@@ -195,6 +199,7 @@ namespace QuadaTec.DocTourist.Tests
             drop.Paid.Add("cash", 200);
 
             Assert.Equal(85, drop.TotalCases);
+            Assert.Equal(7, new DropUnit { Cases = { new CaseReport { Payment = 100, Percent = 7 } } }.TotalCases);
             Assert.Equal(300 + 85 + 40 - 100, drop.TotalDues);
             Assert.Equal(230, drop.TotalCuts);
             Assert.Equal(325 - 230, drop.TotalRemainingUntil(drop.EndDate));

@@ -179,6 +179,7 @@ namespace QuadaTec.DocTourist.Tests
             var d = OnlineHome(ref dir, name);
             d.AddDrop("A", DateTime.Today);
             d.Tap("btnChangePass");
+            Assert.DoesNotContain("btnNutral", d.Screen());
             d.Submit("P", "password1");
             d.Submit("P", "password2", "CP", "password2");
             Assert.Equal("Password changed successfully", d.Toasts[^1]);
@@ -206,6 +207,8 @@ namespace QuadaTec.DocTourist.Tests
             d.Tap("btnAdCase");
             d.Submit("DIAG", "flu", "MNG", "rest", "PAY", "100", "RATE", "50");
             d.SetDate(DateTime.Today);
+            d.Tap("btnAdCtOf");
+            d.Submit("I", "rent", "D", "50");
             d.Back();
             var backup = Path.Combine(dir, "backup.json");
             d.Tap("btnBackup");
@@ -220,6 +223,8 @@ namespace QuadaTec.DocTourist.Tests
             Assert.Equal(4, d.Rows().Count);
             d.Item("lstDrops", d.Rows().FindLastIndex(r => r.StartsWith("B")));
             Assert.Equal(("B", "1"), (d.Text("txtFacilty"), d.Text("txtCssNum")));
+            d.Tap("btnCtOfsDtls");
+            Assert.Equal("rent | 50", Assert.Single(d.Rows()));
         }
 
         [Fact]

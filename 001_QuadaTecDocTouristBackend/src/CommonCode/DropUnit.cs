@@ -10,9 +10,10 @@ namespace QuadaTec.DocTourist.Backend.CommonCode
     {
         /// <summary>
         /// Used only while the matching dictionary is empty, so a stored total survives when no
-        /// itemised entries exist.
+        /// itemised entries exist. Totals stay out of the saved JSON: the entries are saved.
         /// </summary>
         private double _break_days;
+        [JsonIgnore]
         public double TotalBreakDays
         {
             get => (BreakDays.Count == 0) ? _break_days : BreakDays.Sum(b => b.Value);
@@ -20,6 +21,7 @@ namespace QuadaTec.DocTourist.Backend.CommonCode
         }
 
         private double _total_cuts;
+        [JsonIgnore]
         public double TotalFines
         {
             get => (CutOffs.Count == 0) ? _total_cuts : CutOffs.Sum(co => co.Value);
@@ -27,6 +29,7 @@ namespace QuadaTec.DocTourist.Backend.CommonCode
         }
 
         private double _total_received;
+        [JsonIgnore]
         public double TotalPaid
         {
             get => (Paid.Count == 0) ? _total_received : Paid.Sum(p => p.Value);
@@ -34,15 +37,17 @@ namespace QuadaTec.DocTourist.Backend.CommonCode
         }
 
         private int _total_rate;
+        [JsonIgnore]
         public int TotalCases
         {
             // Credited shares are summed then rounded up once: 150 at 50% plus 99 at 10% gives 75
             // + 9.9 = 84.9, stored as 85.
-            get => (Cases.Count == 0) ? _total_rate : (int)Math.Ceiling(Cases.Sum(c => c.Payment * (c.Percent / 100d)));
+            get => (Cases.Count == 0) ? _total_rate : (int)Math.Ceiling(Cases.Sum(c => c.Payment * (double)c.Percent / 100));
             set => _total_rate = value;
         }
 
         private double _total_other_payments;
+        [JsonIgnore]
         public double TotalOtherPayments { 
             get => (OtherPayments.Count == 0) ? _total_other_payments : OtherPayments.Sum(c => c.Value);
             set => _total_other_payments = value; 

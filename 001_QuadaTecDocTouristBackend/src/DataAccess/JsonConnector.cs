@@ -312,8 +312,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
             {
                 try
                 {
-                    JsonConvert.DeserializeObject<OfflineData>(File.ReadAllText(filePath));
-                    return true;
+                    return JsonConvert.DeserializeObject<OfflineData>(File.ReadAllText(filePath)) != null;
                 }catch
                 {
                     return false;

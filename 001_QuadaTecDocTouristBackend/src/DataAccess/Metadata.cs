@@ -27,7 +27,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 {
                     if (File.Exists(MetadataFile))
                     {
-                        var metadata = File.ReadAllLines(MetadataFile).ToDictionary(m => m.Split(':')[0], m => m.Split(':')[1]);
+                        var metadata = File.ReadAllLines(MetadataFile).ToDictionary(m => m.Split(':', 2)[0], m => m.Split(':', 2)[1]);
                         offlinePass = string.IsNullOrEmpty(offlinePass) && metadata.ContainsKey("OFF_PASS") ? metadata["OFF_PASS"] : offlinePass;
                         secAns = string.IsNullOrEmpty(secAns) && metadata.ContainsKey("OFF_ANS") ? metadata["OFF_ANS"] : secAns;
                     }
@@ -42,13 +42,13 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         {
             return await Task.Run(() =>
             {
-                return offlinePass == File.ReadAllLines(MetadataFile, Encoding.UTF8)[3].Split(':')[1];
+                return offlinePass == File.ReadAllLines(MetadataFile, Encoding.UTF8)[3].Split(':', 2)[1];
             });
         }
 
         public async Task<bool> CheckOfflineSecretAnswer(string secAns)
         {
-            return await Task.Run(() => secAns == File.ReadAllLines(MetadataFile, Encoding.UTF8)[5].Split(':')[1]);
+            return await Task.Run(() => secAns == File.ReadAllLines(MetadataFile, Encoding.UTF8)[5].Split(':', 2)[1]);
         }
 
         public async Task LoadMetadata()
@@ -65,7 +65,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                     var metaValuePairs = new Dictionary<string, string>();
                     foreach (var metaData in metadataLoaded.Split('\n'))
                     {
-                        metaValuePairs.Add(metaData.Split(':')[0], metaData.Split(':')[1]);
+                        metaValuePairs.Add(metaData.Split(':', 2)[0], metaData.Split(':', 2)[1]);
                     }
 
                     if (!metaValuePairs.ContainsKey("OFF_QUES"))

@@ -557,11 +557,11 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                     var val = item.BreakDays.ElementAt(i);
                     var details = val.Key;
                     // Keys built by GetDropDetails and LoadDataForExport take the form
-                    // "id\ndetails". A key that splits into three parts has its first part
-                    // dropped, and only the remaining two, trimmed, are sent as the description.
-                    if (val.Key.Split('\n').Length == 3)
+                    // "id\ndetails", local ones "offlineKey\ndetails\ndate". The first line is
+                    // dropped, and the remaining lines, trimmed, are sent as the description.
+                    if (val.Key.Split('\n').Length > 1)
                     {
-                        details = val.Key.Split('\n')[1].Trim() + "\n" + val.Key.Split('\n')[2].Trim();
+                        details = string.Join("\n", val.Key.Split('\n').Skip(1).Select(k => k.Trim()));
                     }
                     // The value is cast to int, so a fractional amount such as 1.5 is sent as 1.
                     await AddDropFinancialBasic(drpId, details, (int)val.Value, FinancialTypes.BREAK_DAYS, token);
@@ -570,9 +570,9 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 {
                     var val = item.OtherPayments.ElementAt(i);
                     var details = val.Key;
-                    if (val.Key.Split('\n').Length == 3)
+                    if (val.Key.Split('\n').Length > 1)
                     {
-                        details = val.Key.Split('\n')[1].Trim() + "\n" + val.Key.Split('\n')[2].Trim();
+                        details = string.Join("\n", val.Key.Split('\n').Skip(1).Select(k => k.Trim()));
                     }
                     await AddDropFinancialBasic(drpId, details, (int)val.Value, FinancialTypes.OTHER_PAYMENTS, token);
                 }
@@ -580,9 +580,9 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 {
                     var val = item.Paid.ElementAt(i);
                     var details = val.Key;
-                    if (val.Key.Split('\n').Length == 3)
+                    if (val.Key.Split('\n').Length > 1)
                     {
-                        details = val.Key.Split('\n')[1].Trim() + "\n" + val.Key.Split('\n')[2].Trim();
+                        details = string.Join("\n", val.Key.Split('\n').Skip(1).Select(k => k.Trim()));
                     }
                     await AddDropFinancialBasic(drpId, details, (int)val.Value, FinancialTypes.PAID, token);
                 }
@@ -590,9 +590,9 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 {
                     var val = item.CutOffs.ElementAt(i);
                     var details = val.Key;
-                    if (val.Key.Split('\n').Length == 3)
+                    if (val.Key.Split('\n').Length > 1)
                     {
-                        details = val.Key.Split('\n')[1].Trim() + "\n" + val.Key.Split('\n')[2].Trim();
+                        details = string.Join("\n", val.Key.Split('\n').Skip(1).Select(k => k.Trim()));
                     }
                     await AddDropFinancialBasic(drpId, details, (int)val.Value, FinancialTypes.CUT_OFFS, token);
                 }
