@@ -36,7 +36,7 @@ app.MapGet("/releases/{name}", (string name) =>
 {
     try
     {
-        var entry = JsonNode.Parse(File.ReadAllText(feed))?[name];
+        var entry = JsonNode.Parse(File.ReadAllText(feed), documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip })?[name];
         if (entry != null)
         {
             return Results.Text(entry.ToJsonString(), "application/json");
