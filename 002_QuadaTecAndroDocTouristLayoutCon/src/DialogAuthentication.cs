@@ -28,6 +28,12 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         readonly LinearLayout rootLayout;
 
         /// <summary>
+        /// the account of the connector in use; the online user holds the ID and question that
+        /// ForgetOnlinePassword stored
+        /// </summary>
+        static User Account => Worker.Connector is OnlineConnector ? Worker.Metadata.OnlineUser : Worker.Metadata.OfflineUser;
+
+        /// <summary>
         /// default constructor
         /// </summary>
         /// <param name="context"></param>
@@ -63,8 +69,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                     var ldngDlg = LoadingDialog.Show(context, "Checking password...");
                     try
                     {
-                        var user = Worker.Connector is OnlineConnector ? Worker.Metadata.OnlineUser : Worker.Metadata.OfflineUser;
-                        if (await Worker.Connector.Authinticate(user?.Username, data[PASS_TAG]))
+                        if (await Worker.Connector.Authinticate(Account?.Username, data[PASS_TAG]))
                         {
                             ldngDlg.Dismiss();
                             authenticated(data[PASS_TAG]);
@@ -92,8 +97,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         /// <param name="rootLayout"></param>
         public static void ForgetPassword(Context context, LinearLayout rootLayout)
         {
-            // The online user holds the ID and question that ForgetOnlinePassword stored.
-            User user = Worker.Connector is OnlineConnector ? Worker.Metadata.OnlineUser : Worker.Metadata.OfflineUser;
+            var user = Account;
             new QuadatecAlertDialog.Builder(context, rootLayout)
                 .SetTitle("Forget password")
                 .SetMessage(user.SecurityQuestion)
