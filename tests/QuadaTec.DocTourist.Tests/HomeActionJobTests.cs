@@ -85,8 +85,10 @@ namespace QuadaTec.DocTourist.Tests
             string dir = null;
             var d = Launch(ref dir, LocalMeta + "True");
             var old = Path.Combine(dir, "old.json");
-            File.WriteAllText(old, "{\"ModelVersion\":0,\"Drops\":[{\"Facility\":\"Old\",\"Fixed\":100,\"StartDate\":\"" + DateTime.Today.ToString("s") +
-                "\",\"Cases\":[{\"Diagnosis\":\"a\",\"Management\":\"rest\",\"Payment\":10,\"Percent\":50,\"ID\":0},{\"Diagnosis\":\"b\",\"Management\":\"rest\",\"Payment\":20,\"Percent\":50,\"ID\":0}]}]}");
+            // The earlier app wrote ModelVersion 2 but left every case's ID at 0.
+            File.WriteAllText(old, "{\"ModelVersion\":2,\"Drops\":[{\"Facility\":\"Old\",\"Fixed\":100,\"StartDate\":\"" + DateTime.Today.ToString("s") +
+                "\",\"Cases\":[{\"Diagnosis\":\"a\",\"Management\":\"rest\",\"Payment\":10,\"Percent\":50,\"ID\":0},{\"Diagnosis\":\"b\",\"Management\":\"rest\",\"Payment\":20,\"Percent\":50,\"ID\":0}," +
+                "{\"Diagnosis\":\"c\",\"Management\":\"rest\",\"Payment\":0,\"Percent\":50,\"ID\":0}]}]}");
             d.Tap("btnImport");
             d.Submit("PTH", old);
             d.Item("lstDrops", 0);
@@ -96,9 +98,9 @@ namespace QuadaTec.DocTourist.Tests
             d.SetDate(DateTime.Today);
             Assert.Equal("50", d.Text("txtCssIncome"));
             d.Tap("btnCasesDtls");
-            d.LongItem("lstTwoLinesList", 0);
+            d.LongItem("lstTwoLinesList", 1);
             d.Tap("btnPstv");
-            Assert.StartsWith("b |", Assert.Single(d.Rows(), r => !r.StartsWith("Old")));
+            Assert.Equal(new[] { "a", "c" }, d.Rows().Where(r => !r.StartsWith("Old")).Select(r => r.Split(" |")[0]));
         }
 
         [Fact]

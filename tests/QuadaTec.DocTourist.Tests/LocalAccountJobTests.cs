@@ -83,6 +83,13 @@ namespace QuadaTec.DocTourist.Tests
             Assert.Equal("Wrong password", d.Toasts[^1]);
             d.Submit("P", "password2");
             Assert.Equal("CntrlHomePage", d.Activity());
+
+            d = Launch("ON_USE:\nOFF_ID:1\nOFF_USE:doctor\nOFF_PASS:password1\nPLTFRM:OFFLINE\nLOGDIN:False");
+            d.Tap("btnNutral");
+            d.Submit("SEAN", "False", "P", "password2", "CP", "password2");
+            Assert.Equal("Invalid secret answer", d.Toasts[^1]);
+            d.Submit("SEAN", "");
+            Assert.Equal("Invalid secret answer", d.Toasts[^1]);
         }
     }
 }

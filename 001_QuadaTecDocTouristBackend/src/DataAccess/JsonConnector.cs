@@ -391,7 +391,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         {
             await Task.Run(async () =>
             {
-                if (worker.Data.ModelVersion >= DATA_VERSION)
+                if (worker.Data.ModelVersion >= DATA_VERSION && worker.Data.Drops.All(d => d.Cases.All(c => c.ID != 0)))
                 {
                     return;
                 }

@@ -48,7 +48,11 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
 
         public async Task<bool> CheckOfflineSecretAnswer(string secAns)
         {
-            return await Task.Run(() => secAns == File.ReadAllLines(MetadataFile, Encoding.UTF8)[5].Split(':', 2)[1]);
+            return await Task.Run(() =>
+            {
+                var answer = File.ReadAllLines(MetadataFile, Encoding.UTF8).Select(m => m.Split(':', 2)).FirstOrDefault(m => m[0] == "OFF_ANS")?[1];
+                return !string.IsNullOrEmpty(answer) && secAns == answer;
+            });
         }
 
         public async Task LoadMetadata()
