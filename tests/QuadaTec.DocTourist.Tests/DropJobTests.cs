@@ -1,3 +1,5 @@
+using QuadaTec.DocTourist.Backend.CommonCode;
+using QuadaTec.DocTourist.Backend.DataAccess;
 using Xunit;
 using static QuadaTec.DocTourist.Tests.TestState;
 
@@ -98,6 +100,9 @@ namespace QuadaTec.DocTourist.Tests
             var d = OpenDrop(ref dir);
             AddCase(d, "flu", "150", "50");
             AddCase(d, "cold", "99", "10");
+            d = Launch(ref dir);
+            Assert.Equal(new[] { 2, 1 }, Engine.Worker.Data.Drops[0].Cases.Select(c => c.ID));
+            d.Item("lstDrops", 0);
             d.Tap("btnCasesDtls");
             Assert.Equal($"flu | {DateTime.Today:dd/MM/yyyy}  150 at 50%", d.Rows()[1]);
             d.Item("lstTwoLinesList", 1);
@@ -113,6 +118,10 @@ namespace QuadaTec.DocTourist.Tests
             d = Launch(ref dir);
             d.Item("lstDrops", 0);
             Assert.Equal(("1", "300", "150"), (d.Text("txtCssNum"), d.Text("txtCssIncome"), d.Text("txtCssRate")));
+            d.Tap("btnCasesDtls");
+            d.LongItem("lstTwoLinesList", 0);
+            d.Tap("btnPstv");
+            Assert.Equal("0", d.Text("txtCssRate"));
         }
 
         [Fact]
@@ -180,6 +189,14 @@ namespace QuadaTec.DocTourist.Tests
             d.Tap("btnPstv");
             Assert.Equal("CntrlHomePage", d.Activity());
             Assert.Empty(d.Rows());
+        }
+
+        [Fact]
+        public void DaysAreCountedByDateAndSharesCreditedWithoutFloatNoise()
+        {
+            var drop = new DropUnit { Fixed = 100, StartDate = new DateTime(2026, 1, 1, 23, 0, 0), EndDate = new DateTime(2026, 1, 3, 1, 0, 0), Active = false };
+            drop.Cases.Add(new CaseReport { Payment = 100, Percent = 7 });
+            Assert.Equal((7, 307d), (drop.TotalCases, drop.TotalDues));
         }
     }
 }

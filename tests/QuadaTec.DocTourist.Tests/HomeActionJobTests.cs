@@ -26,14 +26,14 @@ namespace QuadaTec.DocTourist.Tests
             var d = Launch(ref dir, LocalMeta + "True");
             d.Tap("btnChangePass");
             d.Submit("P", "password1");
-            d.Submit("P", "password2", "CP", "password2");
+            d.Submit("P", "pass:word2", "CP", "pass:word2");
             Assert.Equal("Password changed successfully", d.Toasts[^1]);
             d.Tap("btnLogout");
 
             d = Launch(ref dir);
             d.Submit("P", "password1");
             Assert.Equal("Wrong password", d.Toasts[^1]);
-            d.Submit("P", "password2");
+            d.Submit("P", "pass:word2");
             Assert.Equal("CntrlHomePage", d.Activity());
         }
 
@@ -69,6 +69,10 @@ namespace QuadaTec.DocTourist.Tests
             d.Submit("P", "password1");
 
             File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a backup");
+            d.Tap("btnImport");
+            d.Submit("PTH", Path.Combine(dir, "notes.txt"));
+            Assert.Equal("This file is not a valid backup", d.Toasts[^1]);
+            File.WriteAllText(Path.Combine(dir, "notes.txt"), "null");
             d.Tap("btnImport");
             d.Submit("PTH", Path.Combine(dir, "notes.txt"));
             Assert.Equal("This file is not a valid backup", d.Toasts[^1]);

@@ -57,7 +57,11 @@ namespace QuadaTec.DocTourist.Tests
             string dir = null;
             var d = Launch(ref dir, "ON_USE:\nOFF_ID:1\nOFF_USE:doctor\nOFF_PASS:password1\nPLTFRM:OFFLINE\nLOGDIN:False");
             d.Submit("P", "password1");
+            d.Submit("SEC_QUES", "Why", "SEC_ANS", "x");
+            Assert.Equal("Please enter a valid security question and secret answer", d.Toasts[^1]);
             d.Submit("SEC_QUES", "My city?", "SEC_ANS", "cairo");
+            d.Submit("dina", "D");
+            Assert.Equal("Please enter a valid name", d.Toasts[^1]);
             d.Submit("dina", "Dr Who");
             Assert.Equal("Welcome Dr Who", d.Text("txtName"));
 
@@ -75,7 +79,9 @@ namespace QuadaTec.DocTourist.Tests
             Assert.Equal("My city?", d.Text("txtMsg"));
             d.Submit("SEAN", "paris", "P", "password2", "CP", "password2");
             Assert.Equal("Invalid secret answer", d.Toasts[^1]);
-            d.Submit("SEAN", "cairo");
+            d.Submit("SEAN", "cairo", "P", "short", "CP", "short");
+            Assert.StartsWith("Password should be at least 8 characters.", d.Toasts[^1]);
+            d.Submit("P", "password2", "CP", "password2");
             Assert.Equal("Password changed successfully", d.Toasts[^1]);
 
             d.Tap("btnOffline");
