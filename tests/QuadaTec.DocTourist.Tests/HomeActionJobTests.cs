@@ -68,14 +68,13 @@ namespace QuadaTec.DocTourist.Tests
             d.Tap("btnClearData");
             d.Submit("P", "password1");
 
-            File.WriteAllText(Path.Combine(dir, "notes.txt"), "not a backup");
-            d.Tap("btnImport");
-            d.Submit("PTH", Path.Combine(dir, "notes.txt"));
-            Assert.Equal("This file is not a valid backup", d.Toasts[^1]);
-            File.WriteAllText(Path.Combine(dir, "notes.txt"), "null");
-            d.Tap("btnImport");
-            d.Submit("PTH", Path.Combine(dir, "notes.txt"));
-            Assert.Equal("This file is not a valid backup", d.Toasts[^1]);
+            foreach (var notABackup in new[] { "not a backup", "null" })
+            {
+                File.WriteAllText(Path.Combine(dir, "notes.txt"), notABackup);
+                d.Tap("btnImport");
+                d.Submit("PTH", Path.Combine(dir, "notes.txt"));
+                Assert.Equal("This file is not a valid backup", d.Toasts[^1]);
+            }
             d.Tap("btnImport");
             d.Submit("PTH", Path.Combine(dir, "backup.json"));
             Assert.Equal("Data imported", d.Toasts[^1]);

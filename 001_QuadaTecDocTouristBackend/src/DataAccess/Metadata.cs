@@ -27,7 +27,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 {
                     if (File.Exists(MetadataFile))
                     {
-                        var metadata = File.ReadAllLines(MetadataFile).ToDictionary(m => m.Split(':', 2)[0], m => m.Split(':', 2)[1]);
+                        var metadata = ReadSavedPairs();
                         offlinePass = string.IsNullOrEmpty(offlinePass) && metadata.ContainsKey("OFF_PASS") ? metadata["OFF_PASS"] : offlinePass;
                         secAns = string.IsNullOrEmpty(secAns) && metadata.ContainsKey("OFF_ANS") ? metadata["OFF_ANS"] : secAns;
                     }
@@ -48,11 +48,12 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
 
         public async Task<bool> CheckOfflineSecretAnswer(string secAns)
         {
-            return await Task.Run(() =>
-            {
-                var answer = File.ReadAllLines(MetadataFile, Encoding.UTF8).Select(m => m.Split(':', 2)).FirstOrDefault(m => m[0] == "OFF_ANS")?[1];
-                return !string.IsNullOrEmpty(answer) && secAns == answer;
-            });
+            return await Task.Run(() => ReadSavedPairs().TryGetValue("OFF_ANS", out var answer) && !string.IsNullOrEmpty(answer) && secAns == answer);
+        }
+
+        private Dictionary<string, string> ReadSavedPairs()
+        {
+            return File.ReadAllLines(MetadataFile, Encoding.UTF8).ToDictionary(m => m.Split(':', 2)[0], m => m.Split(':', 2)[1]);
         }
 
         public async Task LoadMetadata()
