@@ -1,3 +1,4 @@
+using QuadaTec.DocTourist.Backend.DataAccess;
 using Xunit;
 using static QuadaTec.DocTourist.Tests.TestState;
 
@@ -28,6 +29,9 @@ namespace QuadaTec.DocTourist.Tests
             d.Submit("P", "password1");
             d.Submit("P", "pass:word2", "CP", "pass:word2");
             Assert.Equal("Password changed successfully", d.Toasts[^1]);
+            // The store itself refuses a wrong current password and a new pair that differs.
+            Assert.Throws<Exception>(() => Engine.Worker.Connector.ChangePassword("password1", "password3", "password3").GetAwaiter().GetResult());
+            Assert.Throws<Exception>(() => Engine.Worker.Connector.ChangePassword("pass:word2", "password3", "password4").GetAwaiter().GetResult());
             d.Tap("btnLogout");
 
             d = Launch(ref dir);

@@ -1,3 +1,4 @@
+using QuadaTec.DocTourist.Backend.DataAccess;
 using Xunit;
 using static QuadaTec.DocTourist.Tests.TestState;
 
@@ -64,6 +65,8 @@ namespace QuadaTec.DocTourist.Tests
             Assert.Equal("Please enter a valid name", d.Toasts[^1]);
             d.Submit("dina", "Dr Who");
             Assert.Equal("Welcome Dr Who", d.Text("txtName"));
+            // A question refused later keeps the one that is set.
+            Assert.Throws<Exception>(() => Engine.Worker.Connector.AddSecQuesAndAnswer("Why", "x").GetAwaiter().GetResult());
 
             d.Tap("btnLogout");
             d = Launch(ref dir);

@@ -226,6 +226,14 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         {
             await Task.Run(async () =>
             {
+                if (!await worker.Metadata.AuthinticateOffline(oldPass))
+                {
+                    throw new Exception("Not authorized");
+                }
+                if (string.IsNullOrEmpty(newPass) || newPass.Length < 8 || confPass != newPass)
+                {
+                    throw new Exception("Password should be at least 8 characters.\nNew password and confirm password should be identical");
+                }
                 try
                 {
                     worker.Metadata.OfflineUser.Password = newPass;
@@ -254,6 +262,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
             await Task.Run(async () =>
             {
                 var theCase = worker.Data.Drops[dropIndx].Cases.Find(c => c.ID == caseID);
+                var oldCase = JsonConvert.SerializeObject(theCase);
                 try
                 {
                     theCase.Diagnosis = diagnosis;
@@ -266,7 +275,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 }
                 catch(Exception ex)
                 {
-                    theCase = null;
+                    JsonConvert.PopulateObject(oldCase, theCase);
                     throw ex;
                 }
             });
@@ -324,6 +333,8 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         {
             return await Task.Run(async () =>
             {
+                var oldQuestion = worker.Metadata.OfflineUser.SecurityQuestion;
+                var oldAnswer = worker.Metadata.OfflineUser.SecretAnswer;
                 try
                 {
                     if (string.IsNullOrEmpty(security_question) 
@@ -339,8 +350,8 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 }
                 catch(Exception ex)
                 {
-                    worker.Metadata.OfflineUser.SecurityQuestion = null;
-                    worker.Metadata.OfflineUser.SecretAnswer = null;
+                    worker.Metadata.OfflineUser.SecurityQuestion = oldQuestion;
+                    worker.Metadata.OfflineUser.SecretAnswer = oldAnswer;
                     throw ex;
                 }
             });
@@ -350,6 +361,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         {
             return await Task.Run(async () =>
             {
+                var oldName = worker.Metadata.OfflineUser.DisplayName;
                 try
                 {
                     if (string.IsNullOrEmpty(displayName) || displayName.Length < 3)
@@ -362,7 +374,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 }
                 catch (Exception ex)
                 {
-                    worker.Metadata.OfflineUser.DisplayName = null;
+                    worker.Metadata.OfflineUser.DisplayName = oldName;
                     throw ex;
                 }
             });
