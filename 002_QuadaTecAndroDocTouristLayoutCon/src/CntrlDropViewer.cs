@@ -49,8 +49,8 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
-            SetContentView(Resource.Layout.DropViewer);
             base.OnCreate(savedInstanceState);
+            SetContentView(Resource.Layout.DropViewer);
 
             MakeTheScene();
         }

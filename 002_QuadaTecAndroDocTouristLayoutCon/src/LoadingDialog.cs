@@ -13,8 +13,8 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
     class LoadingDialog
     {
         /// <summary>
-        /// These are assigned in a UI-thread callback from the constructor, so they are set only
-        /// once that callback has run.
+        /// The views and dialog are assigned in a UI-thread callback from the constructor, so they
+        /// are set only once that callback has run; cntxt is set at once.
         /// </summary>
         TextView txtLdngMsg;
         AlertDialog dialog;
@@ -94,10 +94,11 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         /// <param name="context"></param>
         private LoadingDialog(Context context)
         {
+            //assingn to cntxt the context not the instance
+            cntxt = context;
             ((Activity)context).RunOnUiThread(() =>
             {
-                //assingn to cntxt the context not the instance, false for the load views' root
-                cntxt = context;
+                //false for the load views' root
                 View view = LayoutInflater.FromContext(context).Inflate(Resource.Layout.dialog_loading, null, false);
                 txtLdngMsg = view.FindViewById<TextView>(Resource.Id.txtMsg);
                 pnlCntnr = view.FindViewById<LinearLayout>(Resource.Id.pnlCntnr);

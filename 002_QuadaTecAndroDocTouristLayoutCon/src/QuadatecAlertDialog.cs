@@ -45,7 +45,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             /// <summary>
             /// should the root layout SetHeight to WRAP_CONTENT and SetWidth to MATCH_PARENT
             /// </summary>
-            static bool rootAutoSize;
+            bool rootAutoSize = true;
 
             /// <summary>
             /// indicates whether the negative button should not be shown
@@ -120,7 +120,12 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             /// <summary>
             /// input fields
             /// </summary>
-            List<EditText> inputs;
+            List<EditText> inputs = new List<EditText>();
+
+            /// <summary>
+            /// the blur removers of the last show, taken off before the next show adds its own
+            /// </summary>
+            EventHandler dismissBlurRemover, cancelBlurRemover;
 
             /// <summary>
             /// default constructor
@@ -131,9 +136,8 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             {
                 cntxt = context;
                 this.rootLayout = rootLayout;
-                // These flags are static, so every new builder resets them and the last builder's
-                // settings apply to all open dialogs.
-                removeBlurer = rootAutoSize = true;
+                // This flag is static, so every new builder resets it.
+                removeBlurer = true;
                 appleDialog = new QuadatecAlertDialog();
                 // One RenderScript context is created lazily and shared by all builders.
                 if (renderer == null)
@@ -206,12 +210,16 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                     {
                         appleDialog?._theDialog.Dismiss();
                     }
+                    else
+                    {
+                        return;
+                    }
                 }
                 else
                 {
                     appleDialog?._theDialog.Dismiss();
                 }
-                // The positive action runs whether or not validation succeeded.
+                // The positive action runs only once the dialog closes.
                 postiveAction?.Invoke();
             }
 
@@ -242,9 +250,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             /// <returns></returns>
             public Builder SetRootAutoSize(bool rootAutoSize)
             {
-                // Static, so this setting also affects other builders until one is constructed
-                // again.
-                Builder.rootAutoSize = rootAutoSize;
+                this.rootAutoSize = rootAutoSize;
                 return this;
             }
 
@@ -392,8 +398,6 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             Dictionary<string, string> GetUserInputs()
             {
                 Dictionary<string, string> data = new Dictionary<string, string>();
-                // Throws if no input field was added, because the list is created only by
-                // AddInputField.
                 foreach (var input in inputs)
                 {
                     // Empty text is stored as null so callers test with IsNullOrEmpty.
@@ -478,6 +482,9 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                     scriptIntrinsic.SetInput(input);
                     scriptIntrinsic.ForEach(output);
                     output.CopyTo(originalView);
+                    input.Destroy();
+                    output.Destroy();
+                    scriptIntrinsic.Destroy();
 
                     //edit originalView style
                     img = new ImageView(cntxt) { LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent), Tag = "blurer" };
@@ -503,7 +510,8 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                 }
 
                 //remove the underlyer blur
-                appleDialog._theDialog.DismissEvent += (c, d) =>
+                appleDialog._theDialog.DismissEvent -= dismissBlurRemover;
+                appleDialog._theDialog.DismissEvent += dismissBlurRemover = (c, d) =>
                 {
                 // Dismiss and cancel both run this cleanup; the first to run with the flag set
                 // removes the image and restores padding.
@@ -528,9 +536,11 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                 };
 
                 //remove the underlyer blur
-                appleDialog._theDialog.CancelEvent += (c, d) =>
+                appleDialog._theDialog.CancelEvent -= cancelBlurRemover;
+                appleDialog._theDialog.CancelEvent += cancelBlurRemover = (c, d) =>
                 {
-                    // Same cleanup as on dismiss, for when the dialog is cancelled.
+                    // Same cleanup as on dismiss, for when the dialog is cancelled; the dismiss that
+                    // follows a cancel resets the one-shot flag.
                     if (removeBlurer)
                     {
                         (rootLayout as ViewGroup).RemoveView(img);
@@ -541,11 +551,6 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                             rootLayout.LayoutParameters.Height = ViewGroup.LayoutParams.WrapContent;
                             rootLayout.LayoutParameters.Width = ViewGroup.LayoutParams.MatchParent;
                         }
-                    }
-                    else
-                    {
-                        //one shot
-                        removeBlurer = true;
                     }
                 };
             }

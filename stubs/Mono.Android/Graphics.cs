@@ -99,6 +99,7 @@ namespace Android.Renderscripts
         public static Allocation CreateTyped(RenderScript rs, Type type) => new Allocation { Type = type };
 
         public void CopyTo(Bitmap bitmap) { }
+        public void Destroy() { }
     }
 
     public class ScriptIntrinsicBlur
@@ -109,5 +110,6 @@ namespace Android.Renderscripts
 
         public void SetInput(Allocation input) { }
         public void ForEach(Allocation output) { }
+        public void Destroy() { }
     }
 }

@@ -1,5 +1,9 @@
 using Android.Host;
+using Android.Widget;
 using Newtonsoft.Json.Linq;
+using QuadaTec.Andro.DocTourist.LayoutControllers;
+using QuadaTec.DocTourist.Droid;
+using Quadatec.RepositoryConnector.UpdateChecker;
 using Xunit;
 using static QuadaTec.DocTourist.Tests.TestState;
 
@@ -274,6 +278,19 @@ namespace QuadaTec.DocTourist.Tests
             Assert.Equal("Error while checking for the update", d.Text("txtTitle"));
             d.Tap("btnPstv");
             Assert.Equal("Error while checking for the update", d.Text("txtTitle"));
+
+            // A release found while the error is open shows About over it: cancelling About keeps
+            // the error's blur, and closing the error gives the frozen screen its size back.
+            Environment.SetEnvironmentVariable("REPOSITORY_URL", ServerFixture.Shared.FeedUrl);
+            var updater = (RepositoryDispatcher)typeof(QuadatecAlertDialog).Assembly
+                .GetType("QuadaTec.Andro.DocTourist.LayoutControllers.LoginScreenScene").GetProperty("Updater").GetValue(null);
+            d.Run(() => updater.CheckUpdate(false, null));
+            Assert.Equal("About DocTourist", d.Text("txtTitle"));
+            d.Back();
+            Assert.Equal("Error while checking for the update", d.Text("txtTitle"));
+            Assert.Contains("[blurer]", d.Screen());
+            d.Tap("btnNgtv");
+            Assert.Equal(Android.Views.ViewGroup.LayoutParams.WrapContent, d.CurrentActivity.FindViewById<LinearLayout>(Resource.Id.rootLayout).LayoutParameters.Height);
         }
     }
 }
