@@ -230,10 +230,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 {
                     throw new Exception("Not authorized");
                 }
-                if (string.IsNullOrEmpty(newPass) || newPass.Length < 8 || confPass != newPass)
-                {
-                    throw new Exception("Password should be at least 8 characters.\nNew password and confirm password should be identical");
-                }
+                CheckNewPassword(newPass, confPass);
                 try
                 {
                     worker.Metadata.OfflineUser.Password = newPass;
@@ -386,12 +383,17 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
             {
                 throw new Exception("Invalid secret answer");
             }
+            CheckNewPassword(newPass, confPass);
+            worker.Metadata.OfflineUser.Password = newPass;
+            await worker.Metadata.SaveMetadata();
+        }
+
+        static void CheckNewPassword(string newPass, string confPass)
+        {
             if (string.IsNullOrEmpty(newPass) || newPass.Length < 8 || confPass != newPass)
             {
                 throw new Exception("Password should be at least 8 characters.\nNew password and confirm password should be identical");
             }
-            worker.Metadata.OfflineUser.Password = newPass;
-            await worker.Metadata.SaveMetadata();
         }
 
         public async Task<bool> Authinticate(string username, string password)
