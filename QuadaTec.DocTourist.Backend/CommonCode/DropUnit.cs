@@ -20,12 +20,12 @@ namespace QuadaTec.DocTourist.Backend.CommonCode
             set => _break_days = value;
         }
 
-        private double _total_cuts;
+        private double _total_fines;
         [JsonIgnore]
         public double TotalFines
         {
-            get => (CutOffs.Count == 0) ? _total_cuts : CutOffs.Sum(co => co.Value);
-            set => _total_cuts = value;
+            get => (CutOffs.Count == 0) ? _total_fines : CutOffs.Sum(co => co.Value);
+            set => _total_fines = value;
         }
 
         private double _total_received;
@@ -36,14 +36,14 @@ namespace QuadaTec.DocTourist.Backend.CommonCode
             set => _total_received = value;
         }
 
-        private int _total_rate;
+        private int _total_cases;
         [JsonIgnore]
         public int TotalCases
         {
             // Credited shares are summed then rounded up once: 150 at 50% plus 99 at 10% gives 75
             // + 9.9 = 84.9, stored as 85.
-            get => (Cases.Count == 0) ? _total_rate : (int)Math.Ceiling(Cases.Sum(c => c.Payment * (double)c.Percent / 100));
-            set => _total_rate = value;
+            get => (Cases.Count == 0) ? _total_cases : (int)Math.Ceiling(Cases.Sum(c => c.Payment * (double)c.Percent / 100));
+            set => _total_cases = value;
         }
 
         private double _total_other_payments;

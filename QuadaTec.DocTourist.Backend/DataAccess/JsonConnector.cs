@@ -188,7 +188,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
             });
         }
 
-        public async Task LoadData(string blaBlaBla = null)
+        public async Task LoadData(string token = null)
         {
             await Task.Run(() =>
             {

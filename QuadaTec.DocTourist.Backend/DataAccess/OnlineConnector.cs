@@ -135,9 +135,9 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                         // character is trimmed. With no vars, uri is "?", and trimming it leaves
                         // no query string.
                         var uri = "?";
-                        foreach (var var in vars)
+                        foreach (var queryPart in vars)
                         {
-                            uri += var + "&";
+                            uri += queryPart + "&";
                         }
                         // ".php" is appended here, so callers pass the endpoint name without it,
                         // whereas MakeRequest callers include it.
@@ -235,7 +235,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         {
             await Task.Run(async () =>
             {
-                var body = string.Empty;
+                var total = string.Empty;
                 // The drop list is cleared before the request, so a failed request leaves it
                 // empty.
                 worker.Data.Drops.Clear();
@@ -251,11 +251,11 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                         Fixed = (int)data["fixed"],
                         StartDate = (DateTime)data["start_date"],
                         UserID = (int)data["user_id"],
-                        TotalBreakDays = double.Parse((string.IsNullOrEmpty(body = data["total_break_days"].ToString()) ? "0" : body)),
-                        TotalOtherPayments = double.Parse((string.IsNullOrEmpty(body = data["total_other_payments"].ToString()) ? "0" : body)),
-                        TotalFines = double.Parse((string.IsNullOrEmpty(body = data["total_cutoffs"].ToString()) ? "0" : body)),
-                        TotalPaid = double.Parse((string.IsNullOrEmpty(body = data["total_received"].ToString()) ? "0" : body)),
-                        TotalCases = (int)Math.Ceiling(double.Parse((string.IsNullOrEmpty(body = data["total_rate"].ToString()) ? "0" : body))),
+                        TotalBreakDays = double.Parse(string.IsNullOrEmpty(total = data["total_break_days"].ToString()) ? "0" : total),
+                        TotalOtherPayments = double.Parse(string.IsNullOrEmpty(total = data["total_other_payments"].ToString()) ? "0" : total),
+                        TotalFines = double.Parse(string.IsNullOrEmpty(total = data["total_cutoffs"].ToString()) ? "0" : total),
+                        TotalPaid = double.Parse(string.IsNullOrEmpty(total = data["total_received"].ToString()) ? "0" : total),
+                        TotalCases = (int)Math.Ceiling(double.Parse(string.IsNullOrEmpty(total = data["total_rate"].ToString()) ? "0" : total)),
                     };
                     // The rates string is split on commas, and empty entries are skipped.
                     // AddDropBasic sends rates separated by spaces, so the server's stored format
@@ -295,8 +295,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 var method = HttpMethod.Post;
                 var body = await Jsonify("action", "add_drop", "facility", theDrop.Facility, "start_date", theDrop.StartDate.ToString("yyyy-MM-dd"), "end_date", theDrop.EndDate.ToString("yyyy-MM-dd")
                     , "active", (theDrop.Active ? "1" : "0"), "rates", rates, "fixed", theDrop.Fixed.ToString());
-                var newRes = await MakeRequest(method, "drops.php", token, body);
-                return newRes;
+                return await MakeRequest(method, "drops.php", token, body);
             });
         }
         public async Task<DropUnit> GetDropDetails(int drpId)
@@ -367,22 +366,21 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
             var method = HttpMethod.Post;
             var url = "cases.php?drop=" + dropId;
             var body = await Jsonify("diagnosis", theCase.Diagnosis, "visit_date", theCase.VisitDate.ToString("yyyy-MM-dd"), "paid", theCase.Payment.ToString(), "rate", theCase.Percent.ToString(), "details", theCase.Management);
-            var finCase = await MakeRequest(method, url, token, body);
-            return finCase;
+            return await MakeRequest(method, url, token, body);
         }
         public async Task EditCase(int dropIndx, int caseID, string diagnosis, string management, int payment, float percent, DateTime visitDate)
         {
             var method = HttpMethod.Post;
             var url = "cases.php?drop=" + worker.Data.Drops[dropIndx].ID;
             var body = await Jsonify("case_id", caseID.ToString(), "diagnosis", diagnosis, "visit_date", visitDate.ToString("yyyy-MM-dd"), "paid", payment.ToString(), "rate", percent.ToString(), "details", management);
-            var newResult = await MakeRequest(method, url, worker.Metadata.OnlineUser.Token, body);
+            await MakeRequest(method, url, worker.Metadata.OnlineUser.Token, body);
         }
         public async Task DeleteCase(int dropIndx, int caseID)
         {
             var method = HttpMethod.Delete;
             var url = "cases.php?drop=" + worker.Data.Drops[dropIndx].ID + "&case=" + caseID;
             var body = await Jsonify();
-            var newResult = await MakeRequest(method, url, Engine.Worker.Metadata.OnlineUser.Token, body);
+            await MakeRequest(method, url, Engine.Worker.Metadata.OnlineUser.Token, body);
         }
         public async Task AddDropFinancial(int dropIndx, string details, int value, FinancialTypes type)
         {
@@ -402,14 +400,14 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
             // identifier.
             var url = "drops.php?drop=" + drpId + "&finance=" + key.Split('\n')[0];
             var body = await Jsonify();
-            var newResult = await MakeRequest(method, url, worker.Metadata.OnlineUser.Token, body);
+            await MakeRequest(method, url, worker.Metadata.OnlineUser.Token, body);
         }
         public async Task DeleteDrop(int dropIndx)
         {
             var method = HttpMethod.Delete;
             var url = "drops.php?drop=" + worker.Data.Drops[dropIndx].ID;
             var body = await Jsonify();
-            var newResult = await MakeRequest(method, url, worker.Metadata.OnlineUser.Token, body);
+            await MakeRequest(method, url, worker.Metadata.OnlineUser.Token, body);
             // The local drop is removed only after the server call returns without throwing.
             worker.Data.Drops.Remove(worker.Data.Drops[dropIndx]);
         }
@@ -417,7 +415,7 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         {
             var method = HttpMethod.Post;
             var body = await Jsonify("action", "alter_activity", "drop", worker.Data.Drops[indx].ID.ToString(), "end", "1", "end_date", endDate.ToString("yyyy-MM-dd"));
-            var result = await MakeRequest(method, "drops.php", worker.Metadata.OnlineUser.Token, body);
+            await MakeRequest(method, "drops.php", worker.Metadata.OnlineUser.Token, body);
             // Local state changes only after the server call succeeds, because any failure throws
             // first.
             worker.Data.Drops[indx].Active = false;
@@ -427,14 +425,14 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
         {
             var method = HttpMethod.Post;
             var body = await Jsonify("action", "alter_activity", "drop", worker.Data.Drops[indx].ID.ToString(), "end", "0");
-            var result = await MakeRequest(method, "drops.php", worker.Metadata.OnlineUser.Token, body);
+            await MakeRequest(method, "drops.php", worker.Metadata.OnlineUser.Token, body);
             worker.Data.Drops[indx].Active = true;
         }
         public async Task ChangePassword(string oldPass, string newPass, string confPass)
         {
             var method = HttpMethod.Post;
             var body = await Jsonify("action", "update_password", "old", oldPass, "new", newPass, "confirm", confPass);
-            var result = await MakeRequest(method, "user.php", worker.Metadata.OnlineUser.Token, body);
+            await MakeRequest(method, "user.php", worker.Metadata.OnlineUser.Token, body);
         }
         public async Task<bool> Authinticate(string username, string password)
         {
@@ -493,25 +491,25 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                        });
                    }
                    int i = 1;
-                   foreach (JToken otherPay in data["other_payments"])
+                   foreach (JToken entry in data["other_payments"])
                    {
                        // A single counter runs across all four financial dictionaries of a drop,
                        // so every key in this drop is unique: with 2 other payments and 1 cut-off,
                        // the keys start "1\n", "2\n" and "3\n". The dictionary Add throws on a
                        // duplicate key.
-                       drop.OtherPayments.Add(i++ + "\n" + otherPay["details"]?.ToString(), (double)otherPay["value"]);
+                       drop.OtherPayments.Add(i++ + "\n" + entry["details"]?.ToString(), (double)entry["value"]);
                    }
-                   foreach (JToken otherPay in data["cut_offs"])
+                   foreach (JToken entry in data["cut_offs"])
                    {
-                       drop.CutOffs.Add(i++ + "\n" + otherPay["details"]?.ToString(), (double)otherPay["value"]);
+                       drop.CutOffs.Add(i++ + "\n" + entry["details"]?.ToString(), (double)entry["value"]);
                    }
-                   foreach (JToken otherPay in data["paid"])
+                   foreach (JToken entry in data["paid"])
                    {
-                       drop.Paid.Add(i++ + "\n" + otherPay["details"]?.ToString(), (double)otherPay["value"]);
+                       drop.Paid.Add(i++ + "\n" + entry["details"]?.ToString(), (double)entry["value"]);
                    }
-                   foreach (JToken otherPay in data["break_days"])
+                   foreach (JToken entry in data["break_days"])
                    {
-                       drop.BreakDays.Add(i++ + "\n" + otherPay["details"]?.ToString(), (double)otherPay["value"]);
+                       drop.BreakDays.Add(i++ + "\n" + entry["details"]?.ToString(), (double)entry["value"]);
                    }
                    worker.Data.Drops.Add(drop);
                }
@@ -536,18 +534,18 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
                 worker.Data = data;
             });
         }
-        async Task ImportFromData(OfflineData tempData, string token)
+        async Task ImportFromData(OfflineData data, string token)
         {
             // Drops are sent in reverse list order, and financial entries below are walked from
             // the last to the first in the same way, so the server receives them in the opposite
             // order to the local lists.
-            for (int x = tempData.Drops.Count - 1; x >= 0; --x)
+            for (int x = data.Drops.Count - 1; x >= 0; --x)
             {
-                var item = tempData.Drops[x];
-                var finItem = await AddDropBasic(item, token);
+                var item = data.Drops[x];
+                var response = await AddDropBasic(item, token);
                 // Each imported drop gets a new server ID here; its cases and financial entries
                 // are attached to that ID, never to the ID stored in the imported data.
-                var drpId = (int)finItem["drop_id"];
+                var drpId = (int)response["drop_id"];
                 foreach (var theCase in item.Cases)
                 {
                     await AddCaseBasic(drpId, theCase, token);
@@ -604,13 +602,13 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
             {
                 var method = HttpMethod.Post;
                 var body = await Jsonify("action", "security_question", "username", username);
-                var finRes = await MakeRequest(method, "user.php", null, body);
+                var response = await MakeRequest(method, "user.php", null, body);
                 // Element 0 holds the user ID, which ResetPassword needs; element 1 holds the
                 // question text.
                 return new string[]
                 {
-                    finRes["data"]["id"].ToString(),
-                    finRes["data"]["security_question"].ToString()
+                    response["data"]["id"].ToString(),
+                    response["data"]["security_question"].ToString()
                 };
             });
         }
