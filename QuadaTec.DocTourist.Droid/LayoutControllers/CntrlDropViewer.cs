@@ -445,7 +445,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                 // Total fixed pay is parsed back from the day-count label, so it must run after
                 // txtDays is set and that label must stay a plain number. Example: fixed 100 over
                 // 8 days shows 800.
-                txtTtlFxd.Text = ((theDrop.Fixed * Double.Parse(txtDays.Text))).ToString() ?? "";
+                txtTtlFxd.Text = (theDrop.Fixed * Double.Parse(txtDays.Text)).ToString();
                 txtBrkDys.Text = theDrop.TotalBreakDays.ToString();
                 txtPrft.Text = theDrop.Profit.ToString();
             });

@@ -296,7 +296,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         /// The string parameter is ignored. It only lets this method serve as a callback that
         /// receives a string.
         /// </summary>
-        private async void LogMeInLocally(string blaBlaBla = null)
+        private async void LogMeInLocally(string password = null)
         {
             // The && short-circuits, so the display name prompt appears only after a security
             // question exists. This keeps at most one setup dialog open at a time.
@@ -441,7 +441,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                 NotificationManager notificationManager = NotificationManager.FromContext(DialogAbout.Context);
                 // Notification channels exist only from API 26. Creating a channel whose ID
                 // already exists does not create a second one.
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                     notificationManager.CreateNotificationChannel(new NotificationChannel("DTNC", "Doctor Tourist", NotificationImportance.Default));
 
                 var builder = new Android.Support.V4.App.NotificationCompat.Builder(DialogAbout.Context, "DTNC")
@@ -449,7 +449,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                 .SetStyle(new Android.Support.V4.App.NotificationCompat.BigTextStyle().BigText(args.UpdateMessage).SetSummaryText("New Release Detected"))
                 .SetContentTitle($"Version {Updater.NewRelease} is now available for download (Expand for details)")
                 .SetSmallIcon(Resource.Drawable.icon)
-                .SetLargeIcon(Android.Graphics.BitmapFactory.DecodeResource(DialogAbout.Context.Resources, 2131296374));
+                .SetLargeIcon(Android.Graphics.BitmapFactory.DecodeResource(DialogAbout.Context.Resources, Resource.Drawable.icon));
                 // The fixed ID 0 makes each new-release notice replace the previous one instead of
                 // stacking.
                 notificationManager.Notify(0, builder.Build());
@@ -507,8 +507,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         {
             // An existing JsonConnector is kept. A new one is created only when the current
             // connector is of another type or null.
-            if (Engine.Worker.Connector is JsonConnector) { }
-            else
+            if (!(Engine.Worker.Connector is JsonConnector))
                 Engine.Worker.Connector = new JsonConnector();
 
             if (Engine.Worker.Metadata.OfflineUser == null)
@@ -519,12 +518,12 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                     // For a new account the platform is set before authentication. For an existing
                     // account it is set only after authentication succeeds.
                     Engine.Worker.Metadata.Platform = Platform.OFFLINE;
-                    new DialogAuthentication(this, rootLayout).Show("Login locally", blaBlaBla => LogMeInLocally());
+                    new DialogAuthentication(this, rootLayout).Show("Login locally", password => LogMeInLocally());
                 });
             }
             else
             {
-                new DialogAuthentication(this, rootLayout).Show("Login locally", blaBlaBla =>
+                new DialogAuthentication(this, rootLayout).Show("Login locally", password =>
                 {
                     Engine.Worker.Metadata.Platform = Platform.OFFLINE;
                     LogMeInLocally();
@@ -535,8 +534,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
         private void BtnOnline_Click(object sender, EventArgs e)
         {
             // An existing OnlineConnector is kept, so its state carries over between taps.
-            if (Engine.Worker.Connector is OnlineConnector) { }
-            else
+            if (!(Engine.Worker.Connector is OnlineConnector))
                 Engine.Worker.Connector = new OnlineConnector();
 
             LogMeInOnline();

@@ -164,11 +164,6 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                 //placing the dialogue at the bottom and setting window background after window loads
                 txtTitl.Post(() =>
                 {
-                    // The computed width is not used afterwards; only the gravity and background
-                    // below take effect.
-                    int width = (txtTitl.Parent as LinearLayout).MinimumWidth > txtTitl.Width ?
-                        (txtTitl.Parent as LinearLayout).MinimumWidth
-                        : txtTitl.Width;
                     // Posted because the dialog window exists only after Create, and this runs
                     // once the view is laid out.
                     appleDialog._theDialog.Window.SetGravity(GravityFlags.Bottom);
@@ -202,11 +197,9 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             {
                 // With a post-input action, the dialog closes only when it returns true; without
                 // one it always closes.
-                if (postInputAction is Func<Dictionary<string, string>, Task<bool>> del)
+                if (postInputAction != null)
                 {
-                    bool result = await del.Invoke(GetUserInputs());
-
-                    if (result)
+                    if (await postInputAction(GetUserInputs()))
                     {
                         appleDialog?._theDialog.Dismiss();
                     }
@@ -456,7 +449,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
             {
                 // A tagged image already present means another dialog has blurred this root; a
                 // second blur is not stacked.
-                var img = ((ViewGroup)rootLayout).FindViewWithTag("blurer") as ImageView;
+                var img = rootLayout.FindViewWithTag("blurer") as ImageView;
                 if (img == null)
                 {
                     //do not put this before checking if img==null
@@ -493,11 +486,11 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
 
                     // Padding is saved into static fields so the dismiss handler can restore it;
                     // the image then fills the whole root.
-                    padTop = (int)(rootLayout as ViewGroup).PaddingTop;
-                    padRight = (int)(rootLayout as ViewGroup).PaddingRight;
-                    padBottom = (int)(rootLayout as ViewGroup).PaddingBottom;
-                    padLeft = (int)(rootLayout as ViewGroup).PaddingLeft;
-                    (rootLayout as ViewGroup).SetPadding(0, 0, 0, 0);
+                    padTop = rootLayout.PaddingTop;
+                    padRight = rootLayout.PaddingRight;
+                    padBottom = rootLayout.PaddingBottom;
+                    padLeft = rootLayout.PaddingLeft;
+                    rootLayout.SetPadding(0, 0, 0, 0);
 
                     //add as a child of rootview
                     (rootLayout as ViewGroup).AddView(img, 0);
@@ -518,7 +511,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                 if (removeBlurer)
                     {
                         (rootLayout as ViewGroup).RemoveView(img);
-                        (rootLayout as ViewGroup).SetPadding(padLeft, padTop, padRight, padBottom);
+                        rootLayout.SetPadding(padLeft, padTop, padRight, padBottom);
                         // Restores wrap-content height and match-parent width, not the size the
                         // layout had before.
                         if (!rootAutoSize)
@@ -544,7 +537,7 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                     if (removeBlurer)
                     {
                         (rootLayout as ViewGroup).RemoveView(img);
-                        (rootLayout as ViewGroup).SetPadding(padLeft, padTop, padRight, padBottom);
+                        rootLayout.SetPadding(padLeft, padTop, padRight, padBottom);
                         if (!rootAutoSize)
                         {
                             //return auto size on

@@ -109,7 +109,7 @@ namespace Android.OS
         }
     }
 
-    public enum BuildVersionCodes { }
+    public enum BuildVersionCodes { O = 26 }
 
     public static class StrictMode
     {
