@@ -6,7 +6,8 @@ using static QuadaTec.DocTourist.Tests.TestState;
 namespace QuadaTec.DocTourist.Tests
 {
     /// <summary>
-    /// JOBS 10 to 18 on a local account, through the home page and CntrlDropViewer.
+    /// The drops, their cases and financial entries on a local account, through the home page and
+    /// CntrlDropViewer.
     /// </summary>
     public class DropJobTests
     {

@@ -5,7 +5,8 @@ using static QuadaTec.DocTourist.Tests.TestState;
 namespace QuadaTec.DocTourist.Tests
 {
     /// <summary>
-    /// JOBS 9, 19 to 22 and About on a local account, from the home page's buttons.
+    /// Logout, password change, clearing, backup, import and About on a local account, from the home
+    /// page's buttons.
     /// </summary>
     public class HomeActionJobTests
     {

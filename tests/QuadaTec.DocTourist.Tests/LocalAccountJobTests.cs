@@ -5,7 +5,8 @@ using static QuadaTec.DocTourist.Tests.TestState;
 namespace QuadaTec.DocTourist.Tests
 {
     /// <summary>
-    /// JOBS 1 to 5 on a local account, from LoginScreenScene through the stand-in's driver.
+    /// Start, sign-up, login, an older meta.dtt and the password reset on a local account, from
+    /// LoginScreenScene through the stand-in's driver.
     /// </summary>
     public class LocalAccountJobTests
     {
