@@ -622,8 +622,8 @@ namespace QuadaTec.DocTourist.Backend.DataAccess
 
         public async Task<string> GetUserDetails(string username, string password)
         {
-            var body = await LoginBasic(username, password);
-            return body["data"]["token"].ToString();
+            var response = await LoginBasic(username, password);
+            return response["data"]["token"].ToString();
         }
 
         public async Task MoveDataToOnline(string token)
