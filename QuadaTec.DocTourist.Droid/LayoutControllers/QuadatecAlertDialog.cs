@@ -365,10 +365,6 @@ namespace QuadaTec.Andro.DocTourist.LayoutControllers
                     editText.InputType = InputTypes.ClassText | InputTypes.TextFlagImeMultiLine;
                 }
                 pnlInpts.AddView(editText);
-                if (inputs == null)
-                {
-                    inputs = new List<EditText>();
-                }
                 inputs.Add(editText);
                 return this;
             }
